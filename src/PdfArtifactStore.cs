@@ -122,6 +122,50 @@ public sealed class PdfArtifactStore : IDisposable {
         }
     }
 
+    /// <summary>Verify a finished transfer and hand back a token for its file, never the path.</summary>
+    public string Complete(PrepareComplete message) {
+        ArgumentNullException.ThrowIfNull(message);
+        lock (_sync) {
+            ThrowIfDisposed();
+            if (!_transfers.TryGetValue(message.TransferId, out var transfer)) {
+                throw new KeyNotFoundException("The PDF transfer is not active.");
+            }
+
+            string filePath;
+            try {
+                if (transfer.BytesWritten != transfer.DeclaredLength) {
+                    throw new InvalidDataException("The PDF transfer is shorter than its declared length.");
+                }
+                if (!string.Equals(Convert.ToHexString(transfer.Hash.GetHashAndReset()), message.Sha256, StringComparison.OrdinalIgnoreCase)) {
+                    throw new InvalidDataException("The PDF digest does not match the received bytes.");
+                }
+                // The stream was opened ReadWrite, so the signature is read back from the file itself.
+                var signature = new byte[5];
+                transfer.Stream.Position = 0;
+                transfer.Stream.ReadExactly(signature);
+                if (!signature.AsSpan().SequenceEqual("%PDF-"u8)) {
+                    throw new InvalidDataException("The file does not start with the PDF signature.");
+                }
+
+                // The stream is closed before the move. Each artifact gets a folder of its own, so
+                // equal filenames never collide and DeleteArtifact can remove the folder with it.
+                transfer.Dispose();
+                var directory = Path.Combine(_root, $"{Guid.NewGuid():N}");
+                Directory.CreateDirectory(directory);
+                filePath = Path.Combine(directory, transfer.Filename);
+                File.Move(transfer.IncomingPath, filePath);
+            } catch {
+                AbortTransferLocked(message.TransferId);
+                throw;
+            }
+
+            _transfers.Remove(message.TransferId);
+            var token = CreateToken();
+            _artifacts.Add(token, new PreparedArtifact(transfer.AttachmentId, filePath, _utcNow() + _tokenLifetime));
+            return token;
+        }
+    }
+
     /// <summary>Resolve a non-URL local file token for the native shell to open.</summary>
     /// <exception cref="KeyNotFoundException">Thrown for unknown, expired, or cleaned-up tokens.</exception>
     public PreparedArtifact Resolve(string token) {

@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using System.Text;
 
 namespace ObriLia.Tests;
@@ -18,6 +19,29 @@ public sealed class PdfArtifactStoreTests : IDisposable {
 
     private string[] FilesUnderRoot() =>
         Directory.Exists(_root) ? Directory.GetFiles(_root, "*", SearchOption.AllDirectories) : [];
+
+    private static byte[] Pdf(int length) {
+        var bytes = new byte[length];
+        Random.Shared.NextBytes(bytes);
+        "%PDF-"u8.CopyTo(bytes);
+        return bytes;
+    }
+
+    // Plays the core bridge: Begin, then chunks of at most 512 KiB.
+    private static void Send(PdfArtifactStore store, byte[] bytes, string filename = "report.pdf", long? declaredLength = null) {
+        const int chunkSize = 512 * 1024;
+        store.Begin(BeginMessage(filename, byteLength: declaredLength ?? bytes.Length));
+        for (var offset = 0; offset < bytes.Length; offset += chunkSize) {
+            store.Append(new PrepareChunk("t1", offset / chunkSize, Convert.ToBase64String(bytes, offset, Math.Min(chunkSize, bytes.Length - offset))));
+        }
+    }
+
+    private static string Digest(byte[] bytes) => Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
+
+    private static string SendAndComplete(PdfArtifactStore store, byte[] bytes) {
+        Send(store, bytes);
+        return store.Complete(new PrepareComplete("t1", Digest(bytes)));
+    }
 
     [Theory]
     [InlineData("report.pdf", "text/plain", 10)]
@@ -51,5 +75,74 @@ public sealed class PdfArtifactStoreTests : IDisposable {
         Assert.Throws<InvalidDataException>(() => store.Append(new PrepareChunk("t1", sequence, base64)));
         Assert.Throws<KeyNotFoundException>(() => store.Append(Chunk(0, Encoding.ASCII.GetBytes("%PDF-"))));
         Assert.Empty(Directory.GetFiles(_root, ".incoming-*.tmp"));
+    }
+
+    [Fact]
+    public void CompletedTransferResolvesToItsBytesUnderTheSanitizedName() {
+        using var store = new PdfArtifactStore(_root);
+        var pdf = Pdf(600 * 1024);
+        Send(store, pdf, "re:port.pdf");
+        var token = store.Complete(new PrepareComplete("t1", Digest(pdf)));
+
+        var artifact = store.Resolve(token);
+        Assert.Equal("attachment-1", artifact.AttachmentId);
+        Assert.Equal("re-port.pdf", Path.GetFileName(artifact.FilePath));
+        Assert.Equal(pdf, File.ReadAllBytes(artifact.FilePath));
+        Assert.DoesNotContain("re-port", token);
+        Assert.DoesNotContain(Path.GetFileName(Path.GetDirectoryName(artifact.FilePath))!, token);
+    }
+
+    [Theory]
+    [InlineData("digest")]
+    [InlineData("short")]
+    [InlineData("signature")]
+    public void CompleteRefusalKeepsNoFileAndNoToken(string fault) {
+        using var store = new PdfArtifactStore(_root);
+        var bytes = Pdf(100);
+        if (fault == "signature") {
+            bytes[0] = (byte)'X';
+        }
+        Send(store, bytes, declaredLength: fault == "short" ? 101 : 100);
+        var digest = fault == "digest" ? Digest(Pdf(100)) : Digest(bytes);
+
+        Assert.Throws<InvalidDataException>(() => store.Complete(new PrepareComplete("t1", digest)));
+        Assert.Throws<KeyNotFoundException>(() => store.Complete(new PrepareComplete("t1", digest)));
+        Assert.Empty(FilesUnderRoot());
+    }
+
+    [Fact]
+    public void TokenExpiresAndRetainOnlyExtendsWithinAnHour() {
+        var now = new DateTimeOffset(2026, 1, 1, 0, 0, 0, TimeSpan.Zero);
+        using var store = new PdfArtifactStore(_root, () => now);
+        var token = SendAndComplete(store, Pdf(100));
+        var artifact = store.Resolve(token);
+        Assert.Equal(now.AddMinutes(15), artifact.ExpiresAt);
+
+        Assert.Equal(artifact.ExpiresAt, store.Retain(token, TimeSpan.FromMinutes(5)).ExpiresAt);
+        Assert.Equal(now.AddMinutes(30), store.Retain(token, TimeSpan.FromMinutes(30)).ExpiresAt);
+        Assert.Throws<ArgumentOutOfRangeException>(() => store.Retain(token, TimeSpan.Zero));
+        Assert.Throws<ArgumentOutOfRangeException>(() => store.Retain(token, TimeSpan.FromMinutes(61)));
+
+        now = now.AddMinutes(20);
+        store.Resolve(token);
+        now = now.AddMinutes(10);
+        Assert.Throws<KeyNotFoundException>(() => store.Resolve(token));
+        Assert.False(File.Exists(artifact.FilePath));
+    }
+
+    [Fact]
+    public void DiscardAndDisposeDeleteTheFilesAndTheEmptyRoot() {
+        var store = new PdfArtifactStore(_root);
+        var bytes = Pdf(100);
+        var token = SendAndComplete(store, bytes);
+        var path = store.Resolve(token).FilePath;
+        Assert.True(store.Discard(token));
+        Assert.False(File.Exists(path));
+        Assert.False(store.Discard(token));
+
+        SendAndComplete(store, bytes);
+        Send(store, bytes, declaredLength: 200);
+        store.Dispose();
+        Assert.False(Directory.Exists(_root));
     }
 }
