@@ -32,7 +32,7 @@ public sealed class PdfArtifactStoreTests : IDisposable {
         const int chunkSize = 512 * 1024;
         store.Begin(BeginMessage(filename, byteLength: declaredLength ?? bytes.Length));
         for (var offset = 0; offset < bytes.Length; offset += chunkSize) {
-            store.Append(new PrepareChunk("t1", offset / chunkSize, Convert.ToBase64String(bytes, offset, Math.Min(chunkSize, bytes.Length - offset))));
+            store.Append(Chunk(offset / chunkSize, bytes[offset..Math.Min(offset + chunkSize, bytes.Length)]));
         }
     }
 
