@@ -172,10 +172,10 @@ public sealed class PdfArtifactStore : IDisposable {
         lock (_sync) {
             ThrowIfDisposed();
             CleanupExpiredLocked();
-            // A token that is still in the map resolves only if its file also exists on disk. This
-            // way a file deleted outside this class is reported as unavailable rather than handed
-            // to the shell.
-            if (string.IsNullOrWhiteSpace(token) || !_artifacts.TryGetValue(token, out var artifact) || !File.Exists(artifact.FilePath)) {
+            // A token that is still in the map resolves only if it has not expired (the sweep keeps
+            // a file it could not delete) and its file also exists on disk. This way a file deleted
+            // outside this class is reported as unavailable rather than handed to the shell.
+            if (string.IsNullOrWhiteSpace(token) || !_artifacts.TryGetValue(token, out var artifact) || artifact.ExpiresAt <= _utcNow() || !File.Exists(artifact.FilePath)) {
                 throw new KeyNotFoundException("The prepared PDF token is unavailable.");
             }
             return artifact;
@@ -186,10 +186,13 @@ public sealed class PdfArtifactStore : IDisposable {
     public bool Discard(string token) {
         lock (_sync) {
             ThrowIfDisposed();
-            if (!_artifacts.Remove(token, out var artifact)) {
+            if (!_artifacts.TryGetValue(token, out var artifact)) {
                 return false;
             }
+            // The token is dropped only once its file is gone, so a file still held open stays
+            // tracked and is deleted by a later sweep or by Dispose.
             DeleteArtifact(artifact);
+            _artifacts.Remove(token);
             return true;
         }
     }
@@ -207,7 +210,7 @@ public sealed class PdfArtifactStore : IDisposable {
         lock (_sync) {
             ThrowIfDisposed();
             CleanupExpiredLocked();
-            if (string.IsNullOrWhiteSpace(token) || !_artifacts.TryGetValue(token, out var artifact) || !File.Exists(artifact.FilePath)) {
+            if (string.IsNullOrWhiteSpace(token) || !_artifacts.TryGetValue(token, out var artifact) || artifact.ExpiresAt <= _utcNow() || !File.Exists(artifact.FilePath)) {
                 throw new KeyNotFoundException("The prepared PDF token is unavailable.");
             }
 
@@ -239,8 +242,9 @@ public sealed class PdfArtifactStore : IDisposable {
                 DeleteFileIfPresent(transfer.IncomingPath);
             }
             _transfers.Clear();
+            // A file still held open by another process is left behind, and the rest are deleted.
             foreach (var artifact in _artifacts.Values) {
-                DeleteArtifact(artifact);
+                TryDeleteArtifact(artifact);
             }
             _artifacts.Clear();
             // The root is removed only when nothing else is left in it.
@@ -253,9 +257,11 @@ public sealed class PdfArtifactStore : IDisposable {
         // The expired keys are copied with ToArray before any removal, because a Dictionary cannot
         // be changed while it is being enumerated.
         foreach (var tokenKey in _artifacts.Where(pair => pair.Value.ExpiresAt <= now).Select(pair => pair.Key).ToArray()) {
-            var artifact = _artifacts[tokenKey];
-            _artifacts.Remove(tokenKey);
-            DeleteArtifact(artifact);
+            // A file the native viewer still holds open cannot be deleted yet. Its token stays in
+            // the map, refused as expired, and a later sweep or Dispose tries the delete again.
+            if (TryDeleteArtifact(_artifacts[tokenKey])) {
+                _artifacts.Remove(tokenKey);
+            }
         }
     }
 
@@ -312,6 +318,15 @@ public sealed class PdfArtifactStore : IDisposable {
         var directory = Path.GetDirectoryName(artifact.FilePath);
         if (directory is not null) {
             TryDeleteEmptyDirectory(directory);
+        }
+    }
+
+    private static bool TryDeleteArtifact(PreparedArtifact artifact) {
+        try {
+            DeleteArtifact(artifact);
+            return true;
+        } catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) {
+            return false;
         }
     }
 

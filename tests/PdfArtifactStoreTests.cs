@@ -131,6 +131,37 @@ public sealed class PdfArtifactStoreTests : IDisposable {
     }
 
     [Fact]
+    public void AFileStillHeldOpenStaysTrackedUntilItCanBeDeleted() {
+        var now = new DateTimeOffset(2026, 1, 1, 0, 0, 0, TimeSpan.Zero);
+        var store = new PdfArtifactStore(_root, () => now);
+        var token = SendAndComplete(store, Pdf(100));
+        var path = store.Resolve(token).FilePath;
+        now = now.AddMinutes(20);
+
+        // An immutable folder stands in for a viewer that still holds the file open.
+        Chattr("+i", Path.GetDirectoryName(path)!);
+        try {
+            var other = store.Resolve(SendAndComplete(store, Pdf(100))).FilePath;
+            Assert.Throws<KeyNotFoundException>(() => store.Retain(token, TimeSpan.FromMinutes(30)));
+            Assert.Throws<UnauthorizedAccessException>(() => store.Discard(token));
+            Chattr("-i", Path.GetDirectoryName(path)!);
+            Assert.Throws<KeyNotFoundException>(() => store.Resolve(token));
+            Assert.False(File.Exists(path));
+
+            Chattr("+i", Path.GetDirectoryName(other)!);
+            store.Dispose();
+            Assert.True(File.Exists(other));
+        } finally {
+            Chattr("-R", "-i", _root);
+        }
+    }
+
+    private static void Chattr(params string[] arguments) {
+        using var chattr = System.Diagnostics.Process.Start("chattr", arguments);
+        chattr.WaitForExit();
+    }
+
+    [Fact]
     public void DiscardAndDisposeDeleteTheFilesAndTheEmptyRoot() {
         var store = new PdfArtifactStore(_root);
         var bytes = Pdf(100);
